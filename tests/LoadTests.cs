@@ -32,8 +32,7 @@ namespace PvpOverhaul.Tests
             try
             {
                 Rewrite(path, "RewardAmountPerTier = 100", "RewardAmountPerTier = 250");
-                Assert.True(SpinWait.SpinUntil(() => reward.Value == 250, 5000));
-                Assert.Contains("Config reloaded", Log);
+                Assert.True(SpinWait.SpinUntil(() => reward.Value == 250 && Log.Contains("Config reloaded"), 5000));
             }
             finally
             {
