@@ -36,6 +36,7 @@ namespace PvpOverhaul.Tests
             }
             finally
             {
+                Thread.Sleep(600);
                 Rewrite(path, "RewardAmountPerTier = 250", "RewardAmountPerTier = 100");
                 SpinWait.SpinUntil(() => reward.Value == 100, 5000);
                 Thread.Sleep(1000);
