@@ -117,7 +117,6 @@ public class Humanoid : Character
                 m_rightItem = item;
                 break;
             case ItemDrop.ItemData.ItemType.Shield:
-            case ItemDrop.ItemData.ItemType.Bow:
             case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft:
                 UnequipItem(m_leftItem, false);
                 m_leftItem = item;
@@ -318,7 +317,6 @@ public class Skills
         Clubs,
         Polearms,
         Spears,
-        Blocking,
         Axes,
         Bows,
         ElementalMagic,

@@ -17,15 +17,12 @@ public class Minimap
 {
     public enum PinType
     {
-        Icon0,
-        Death,
         EventArea
     }
 
     public class PinData
     {
         public string m_name;
-        public PinType m_type;
         public Vector3 m_pos;
         public float m_worldSize;
     }
@@ -37,7 +34,7 @@ public class Minimap
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default)
     {
-        var pin = new PinData { m_name = name, m_type = type, m_pos = pos };
+        var pin = new PinData { m_name = name, m_pos = pos };
         m_pins.Add(pin);
         return pin;
     }
@@ -52,8 +49,7 @@ public class MessageHud
 {
     public enum MessageType
     {
-        TopLeft = 1,
-        Center = 2
+        Center
     }
 
     public static MessageHud instance;

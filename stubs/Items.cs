@@ -14,11 +14,8 @@ public class ItemDrop : MonoBehaviour
             None,
             Material,
             OneHandedWeapon,
-            Bow,
             Shield,
-            Helmet,
             Chest,
-            Legs,
             TwoHandedWeapon,
             TwoHandedWeaponLeft
         }

@@ -104,6 +104,23 @@ namespace PvpOverhaul.Tests
         }
 
         [Fact]
+        public void KillsOutsideTheWindow_DoNotCount()
+        {
+            var window = Setting<int>("Bounty", "KillWindowMinutes");
+            window.Value = 0;
+            try
+            {
+                Player killer = Armed("BntWindow");
+                KillMany(killer, "BntWindowV", 3);
+                Assert.Equal("No bounty for BntWindow", Status("BntWindow"));
+            }
+            finally
+            {
+                window.Value = 180;
+            }
+        }
+
+        [Fact]
         public void Bounty_ExpiresAtTheEndOfItsDuration()
         {
             var duration = Setting<int>("Bounty", "DurationMinutes");

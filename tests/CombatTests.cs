@@ -92,8 +92,14 @@ namespace PvpOverhaul.Tests
             Assert.False(victim.GetSEMan().HaveStatusEffect(CombatHash));
         }
 
-        private static bool CombatAllowed(Player player) =>
-            player.GetSEMan().AddStatusEffect(CombatHash) != null;
+        // Asked both ways, by object and by hash: the answers agree.
+        private static bool CombatAllowed(Player player)
+        {
+            SEMan seman = player.GetSEMan();
+            bool byObject = seman.AddStatusEffect(ObjectDB.instance.GetStatusEffect(CombatHash)) != null;
+            Assert.Equal(byObject, seman.AddStatusEffect(CombatHash) != null);
+            return byObject;
+        }
 
         [Fact]
         public void CombatStatus_IsRefusedAfterNonPvpAction_UntilPvpOrTwoSeconds()
