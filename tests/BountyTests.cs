@@ -17,10 +17,7 @@ namespace PvpOverhaul.Tests
         // Asked by Alice, the admin.
         private static string Status(string name)
         {
-            Player local = Player.m_localPlayer;
-            Player.m_localPlayer = Alice;
-            global::Console.instance.TryRunCommand("pvp_bounty " + name);
-            Player.m_localPlayer = local;
+            AsLocal(Alice, () => global::Console.instance.TryRunCommand("pvp_bounty " + name));
             return LastLine;
         }
 
@@ -61,10 +58,7 @@ namespace PvpOverhaul.Tests
             Kill(boar, late);
 
             Player shielded = Spawn("BntNoShield");
-            var shield = ScriptableObject.CreateInstance<SE_Shield>();
-            shield.name = "SE_Shield";
-            shield.m_absorbDamage = 100f;
-            shielded.GetSEMan().AddStatusEffect(shield);
+            Shield(shielded);
             shielded.Damage(Hit(killer));
             Kill(boar, shielded);
 
@@ -146,8 +140,7 @@ namespace PvpOverhaul.Tests
             Player wanted = Armed("BntPrey");
             KillMany(wanted, "BntPreyV", 3);
             Player hunter = Armed("BntHunter");
-            Player.m_localPlayer = hunter;
-            try
+            AsLocal(hunter, () =>
             {
                 KillMany(hunter, "BntHunterV", 2);
                 Assert.DoesNotContain(hunter.GetInventory().GetAllItems(), i => i.m_shared.m_name == "Coins");
@@ -162,11 +155,7 @@ namespace PvpOverhaul.Tests
 
                 KillMany(hunter, "BntHunterW", 1);
                 Assert.Equal("No bounty for BntHunter", Status("BntHunter"));
-            }
-            finally
-            {
-                Player.m_localPlayer = Alice;
-            }
+            });
         }
 
         [Fact]
@@ -183,8 +172,7 @@ namespace PvpOverhaul.Tests
         public void WantedLocalPlayer_GetsTheWantedStatus_UntilTheBountyEnds()
         {
             Player player = Armed("BntLocal");
-            Player.m_localPlayer = player;
-            try
+            AsLocal(player, () =>
             {
                 KillMany(player, "BntLocalV", 3);
                 StatusEffect wanted = player.GetSEMan().GetStatusEffects().Single(s => s.m_name == "Recherché");
@@ -194,11 +182,7 @@ namespace PvpOverhaul.Tests
                 ZNet.instance.m_adminList.Add("BntLocal");
                 global::Console.instance.TryRunCommand("pvp_resetbounty BntLocal");
                 Assert.DoesNotContain(player.GetSEMan().GetStatusEffects(), s => s.m_name == "Recherché");
-            }
-            finally
-            {
-                Player.m_localPlayer = Alice;
-            }
+            });
         }
 
         [Fact]

@@ -16,16 +16,11 @@ namespace PvpOverhaul.Tests
 
         private static void Move(Player player, Vector3 velocity)
         {
-            Player.m_localPlayer = player;
-            try
+            AsLocal(player, () =>
             {
                 player.m_body.linearVelocity = velocity;
                 FrameLoop.Step(0.1f);
-            }
-            finally
-            {
-                Player.m_localPlayer = Alice;
-            }
+            });
         }
 
         [Fact]
@@ -106,8 +101,7 @@ namespace PvpOverhaul.Tests
         {
             Player player = Armed("CmbFilter");
             Player enemy = Spawn("CmbFilterEnemy");
-            Player.m_localPlayer = player;
-            try
+            AsLocal(player, () =>
             {
                 WearNTear wall = new GameObject("wall").AddComponent<WearNTear>();
                 wall.Damage(Hit(player));
@@ -123,11 +117,7 @@ namespace PvpOverhaul.Tests
 
                 Mob("CmbFilterBoar").Damage(Hit(player));
                 Assert.False(CombatAllowed(player));
-            }
-            finally
-            {
-                Player.m_localPlayer = Alice;
-            }
+            });
         }
 
         [Fact]
@@ -138,20 +128,21 @@ namespace PvpOverhaul.Tests
             Player player = Spawn("CmbGrouped");
             Groups.Groups.ownGroup = new Groups.Group();
             Groups.Groups.ownGroup.playerStates[Groups.PlayerReference.fromPlayer(friend)] = new Groups.PlayerState();
-            Player.m_localPlayer = player;
             try
             {
-                player.Damage(Hit(friend));
-                Assert.False(CombatAllowed(player));
-                Assert.False(CombatAllowed(friend));
+                AsLocal(player, () =>
+                {
+                    player.Damage(Hit(friend));
+                    Assert.False(CombatAllowed(player));
+                    Assert.False(CombatAllowed(friend));
 
-                Steps(0.1f);
-                player.Damage(Hit(stranger));
-                Assert.True(CombatAllowed(player));
+                    Steps(0.1f);
+                    player.Damage(Hit(stranger));
+                    Assert.True(CombatAllowed(player));
+                });
             }
             finally
             {
-                Player.m_localPlayer = Alice;
                 Groups.Groups.ownGroup = null;
             }
         }

@@ -145,12 +145,8 @@ namespace PvpOverhaul.Tests
         {
             Player attacker = Armed("DmgShieldA");
             Player victim = Spawn("DmgShieldV");
-            var shield = ScriptableObject.CreateInstance<SE_Shield>();
-            shield.name = "SE_Shield";
-            shield.m_absorbDamage = 100f;
-            int hash = shield.NameHash();
+            int hash = Shield(victim);
 
-            victim.GetSEMan().AddStatusEffect(shield);
             Assert.Equal(0f, Lost(victim, Hit(Mob("DmgShieldBoar"), 30f)), 3);
             Assert.True(victim.GetSEMan().HaveStatusEffect(hash));
 
@@ -188,15 +184,10 @@ namespace PvpOverhaul.Tests
             victim.EquipItem(Item("ShieldWood", ItemType.Shield));
             Assert.Equal(10f, Lost(victim, Hit(attacker)), 3);
 
-            Player.m_localPlayer = victim;
-            try
+            AsLocal(victim, () =>
             {
                 Steps(1.1f);
-            }
-            finally
-            {
-                Player.m_localPlayer = Alice;
-            }
+            });
 
             Assert.Equal(8.5f, Lost(victim, Hit(attacker)), 3);
         }

@@ -59,16 +59,11 @@ namespace PvpOverhaul.Tests
             console.TryRunCommand("pvp_resetbounty");
             Assert.Equal("Usage: pvp_resetbounty nom", LastLine);
 
-            Player.m_localPlayer = Spawn("NotAdmin");
-            try
+            AsLocal(Spawn("NotAdmin"), () =>
             {
                 console.TryRunCommand("pvp_resetbounty Wanda");
                 Assert.Equal("Only server admins can use this command.", LastLine);
-            }
-            finally
-            {
-                Player.m_localPlayer = Alice;
-            }
+            });
 
             console.TryRunCommand("pvp_resetbounty Wanda");
             Assert.Equal("Reset bounty for Wanda", LastLine);

@@ -124,6 +124,31 @@ namespace PvpOverhaul.Tests
                 Kill(killer, Spawn(victimPrefix + i));
         }
 
+        // Puts a shield effect that absorbs 100 on the player; returns the effect's hash.
+        public static int Shield(Player player)
+        {
+            var shield = ScriptableObject.CreateInstance<SE_Shield>();
+            shield.name = "SE_Shield";
+            shield.m_absorbDamage = 100f;
+            player.GetSEMan().AddStatusEffect(shield);
+            return shield.NameHash();
+        }
+
+        // Plays the action with the player as the local player, then gives the part back.
+        public static void AsLocal(Player player, Action action)
+        {
+            Player previous = Player.m_localPlayer;
+            Player.m_localPlayer = player;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Player.m_localPlayer = previous;
+            }
+        }
+
         public static int Count(System.Collections.Generic.List<string> lines, string text) => lines.FindAll(l => l.Contains(text)).Count;
 
         public static string LastLine => global::Console.instance.m_lines[^1];
