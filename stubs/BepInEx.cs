@@ -112,10 +112,12 @@ namespace BepInEx.Configuration
         }
 
         private readonly List<Setting> m_settings = new List<Setting>();
+        private Dictionary<string, string> m_stored;
 
         public ConfigFile(string path)
         {
             ConfigFilePath = path;
+            m_stored = ReadFile();
         }
 
         public string ConfigFilePath { get; }
@@ -139,7 +141,7 @@ namespace BepInEx.Configuration
             };
             m_settings.Add(setting);
 
-            if (ReadFile().TryGetValue(section + "\n" + key, out string stored))
+            if (m_stored.TryGetValue(section + "\n" + key, out string stored))
                 setting.Write(stored);
 
             Save();
@@ -149,10 +151,10 @@ namespace BepInEx.Configuration
         // Re-reads the file into every bound entry.
         public void Reload()
         {
-            Dictionary<string, string> values = ReadFile();
+            m_stored = ReadFile();
             foreach (Setting setting in m_settings)
             {
-                if (values.TryGetValue(setting.Section + "\n" + setting.Key, out string text))
+                if (m_stored.TryGetValue(setting.Section + "\n" + setting.Key, out string text))
                     setting.Write(text);
             }
         }
