@@ -80,6 +80,8 @@ public static class Game
         ZRoutedRpc.instance = new ZRoutedRpc();
         ObjectDB.instance = new ObjectDB();
         ObjectDB.instance.m_items.Add(new GameObject("Coins"));
+        // A blank placeholder for Valheim's "SoftDeath" art, which the game has loaded.
+        new Sprite { name = "SoftDeath" };
         Minimap.instance = new Minimap();
         MessageHud.instance = new MessageHud();
         Console.instance = new Console();
