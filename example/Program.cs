@@ -17,7 +17,7 @@ alice.EquipItem(sword);
 
 for (int kill = 0; kill < 3; kill++)
 {
-    Game.SpawnPlayer("Bob");
+    bob = Game.SpawnPlayer("Bob");
     while (!bob.IsDead())
     {
         var hit = new HitData { m_skill = Skills.SkillType.Swords };

@@ -151,6 +151,10 @@ namespace PvpOverhaul
             if (ZNet.instance == null || !ZNet.instance.IsServer())
                 return;
 
+            ZNetPeer peer = ZNet.instance.GetPeer(sender);
+            if (peer == null || !ZNet.instance.m_adminList.Contains(peer.m_socket.GetHostName()))
+                return;
+
             string playerName = pkg.ReadString();
             BountySystem.Instance.ResetPlayer(playerName);
 
@@ -249,6 +253,10 @@ namespace PvpOverhaul
 
             string killerName = pkg.ReadString();
             string victimName = pkg.ReadString();
+            ZNetPeer peer = ZNet.instance.GetPeer(sender);
+            if (peer == null || (peer.m_playerName != killerName && peer.m_playerName != victimName))
+                return;
+
             Jotunn.Logger.LogInfo($"[PvPOverhaul SERVER] Kill RPC received: {killerName} -> {victimName}");
             BountySystem.Instance.RegisterKill(killerName, victimName);
         }
@@ -546,7 +554,15 @@ namespace PvpOverhaul
         public static void UpdateRegistration()
         {
             if (_registered)
+            {
+                if (!string.IsNullOrEmpty(_pendingPlayerName) && Player.m_localPlayer != null)
+                {
+                    string pendingName = _pendingPlayerName;
+                    _pendingPlayerName = null;
+                    SetLocalBountyStatus(pendingName, _pendingActive, _pendingEndUtc);
+                }
                 return;
+            }
 
             if (ObjectDB.instance == null)
                 return;

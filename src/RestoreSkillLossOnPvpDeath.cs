@@ -74,7 +74,7 @@ namespace PvpOverhaul
 
             long playerId = player.GetPlayerID();
 
-            if (Snapshots.TryGetValue(playerId, out SkillSnapshot alreadySaved))
+            if (DelayedRestoreRunning.Contains(playerId) && Snapshots.TryGetValue(playerId, out SkillSnapshot alreadySaved))
             {
                 alreadySaved.LastPvpHitTime = Time.time;
                 return;
@@ -155,10 +155,10 @@ namespace PvpOverhaul
 
             DelayedRestoreRunning.Add(playerId);
 
-            PvPOverhaul.Instance.StartCoroutine(DelayedRestore(player));
+            PvPOverhaul.Instance.StartCoroutine(DelayedRestore(player, playerId));
         }
 
-        private static IEnumerator DelayedRestore(Player player)
+        private static IEnumerator DelayedRestore(Player player, long playerId)
         {
             yield return null;
             RestoreSnapshot(player);
@@ -166,12 +166,8 @@ namespace PvpOverhaul
             yield return new WaitForSeconds(0.5f);
             RestoreSnapshot(player);
 
-            if (player != null)
-            {
-                long playerId = player.GetPlayerID();
-                Snapshots.Remove(playerId);
-                DelayedRestoreRunning.Remove(playerId);
-            }
+            Snapshots.Remove(playerId);
+            DelayedRestoreRunning.Remove(playerId);
         }
 
         private class SkillSnapshot

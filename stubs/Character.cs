@@ -10,10 +10,13 @@ public class Character : MonoBehaviour
     public ZNetView m_nview;
     public Rigidbody m_body;
 
-    // Host: the character's defence, its jump force and whether it is staggering.
+    // Host: the character's defence, its jump force, its run speed in m/s and whether it is staggering, running or swimming.
     public float m_bodyArmor;
     public float m_jumpForce = 10f;
+    public float m_runSpeed = 7f;
     public bool m_staggering;
+    public bool m_running;
+    public bool m_swimming;
 
     internal float m_health = 100f;
     internal float m_stamina = 100f;
@@ -81,6 +84,8 @@ public class Character : MonoBehaviour
     }
 
     public bool IsStaggering() => m_staggering;
+    public bool IsRunning() => m_running;
+    public bool IsSwimming() => m_swimming;
     public Vector3 GetCenterPoint() => transform.position + new Vector3(0f, 1f, 0f);
     public float GetHealth() => m_health;
     public float GetMaxHealth() => 100f;

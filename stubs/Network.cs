@@ -20,8 +20,24 @@ public class ZNet
 
     public bool IsServer() => true;
 
+    // Host: the connected client of that peer id; no client joins this one-process server, so there is none.
+    public ZNetPeer GetPeer(long uid) => null;
+
     public List<PlayerInfo> GetPlayerList() =>
         Player.GetAllPlayers().Select(p => new PlayerInfo { m_name = p.GetPlayerName() }).ToList();
+}
+
+// Host: a client connected to the server, its player's name and its socket.
+public class ZNetPeer
+{
+    public string m_playerName;
+    public ISocket m_socket;
+}
+
+public interface ISocket
+{
+    // The id the admin list names the client by.
+    string GetHostName();
 }
 
 public class ZRoutedRpc

@@ -49,8 +49,16 @@ namespace PvpOverhaul.Tests
             Assert.Equal(8f, victim.m_body.linearVelocity.y);
             victim.UseStamina(1f);
             Assert.Equal(90f, victim.GetStamina(), 3);
+            victim.m_running = true;
+            victim.UseStamina(0.2f);
+            victim.m_running = false;
+            victim.m_swimming = true;
+            victim.UseStamina(0.2f);
+            Assert.Equal(89.6f, victim.GetStamina(), 3);
             Move(victim, new Vector3(3f, 0f, 4f));
-            Assert.Equal(1.25f, new Vector3(victim.m_body.linearVelocity.x, 0f, victim.m_body.linearVelocity.z).magnitude, 3);
+            Assert.Equal(5f, victim.m_body.linearVelocity.magnitude, 3);
+            Move(victim, new Vector3(6f, 0f, 8f));
+            Assert.Equal(8.75f, new Vector3(victim.m_body.linearVelocity.x, 0f, victim.m_body.linearVelocity.z).magnitude, 3);
         }
 
         [Fact]
@@ -67,8 +75,8 @@ namespace PvpOverhaul.Tests
             Assert.Equal(10f, player.m_body.linearVelocity.y);
             player.UseStamina(1f);
             Assert.Equal(99f, player.GetStamina(), 3);
-            Move(player, new Vector3(3f, 0f, 4f));
-            Assert.Equal(5f, player.m_body.linearVelocity.magnitude, 3);
+            Move(player, new Vector3(6f, 0f, 8f));
+            Assert.Equal(10f, player.m_body.linearVelocity.magnitude, 3);
         }
 
         [Fact]

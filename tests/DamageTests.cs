@@ -27,8 +27,8 @@ namespace PvpOverhaul.Tests
         {
             Player attacker = Armed("DmgClassA" + weapon + secondary, weapon, skill, type);
             Player victim = Spawn("DmgClassV" + weapon + secondary);
-            if (secondary)
-                attacker.m_currentAttack = attacker.GetCurrentWeapon().m_shared.m_secondaryAttack = new Attack { m_attackAnimation = "secondary" };
+            attacker.GetCurrentWeapon().m_shared.m_secondaryAttack = new Attack { m_attackAnimation = "secondary" };
+            attacker.m_currentAttack = new Attack { m_attackAnimation = secondary ? "secondary" : "primary" };
 
             Assert.Equal(expected, Lost(victim, Hit(attacker, 200f)), 3);
         }

@@ -32,12 +32,15 @@ namespace PvpOverhaul.Tests
         public void PvpDeath_KeepsEverySkill()
         {
             Player victim = Skilled("SklPvp");
-            Kill(Armed("SklPvpK"), victim);
+            Player killer = Armed("SklPvpK");
+            victim.Damage(Hit(killer));
+            Swords(victim).m_level = 51f;
+            Kill(killer, victim);
 
-            Assert.Equal(50f, Swords(victim).m_level);
+            Assert.Equal(51f, Swords(victim).m_level);
             Assert.Equal(0.5f, Swords(victim).m_accumulator);
             Steps(1f);
-            Assert.Equal(50f, Swords(victim).m_level);
+            Assert.Equal(51f, Swords(victim).m_level);
         }
 
         [Fact]

@@ -520,8 +520,8 @@ namespace PvpOverhaul
                 return true;
 
             return currentAttack.m_attackAnimation == secondaryAttack.m_attackAnimation
-                   || currentAttack.m_attackChainLevels == secondaryAttack.m_attackChainLevels
-                   || Math.Abs(currentAttack.m_damageMultiplier - secondaryAttack.m_damageMultiplier) < 0.01f;
+                   && currentAttack.m_attackChainLevels == secondaryAttack.m_attackChainLevels
+                   && Math.Abs(currentAttack.m_damageMultiplier - secondaryAttack.m_damageMultiplier) < 0.01f;
         }
 
         // Check if staff burst

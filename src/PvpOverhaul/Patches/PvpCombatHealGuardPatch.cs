@@ -148,11 +148,11 @@ namespace PvpOverhaul
 
             Vector3 v = __instance.m_body.linearVelocity;
             Vector3 horizontalVelocity = new Vector3(v.x, 0f, v.z);
-            float maxRunSpeedFactor = PvPOverhaul.PvpCombatMaxRunSpeedFactor.Value;
+            float maxRunSpeed = __instance.m_runSpeed * PvPOverhaul.PvpCombatMaxRunSpeedFactor.Value;
 
-            if (horizontalVelocity.magnitude <= maxRunSpeedFactor) return;
+            if (horizontalVelocity.magnitude <= maxRunSpeed) return;
 
-            horizontalVelocity = horizontalVelocity.normalized * maxRunSpeedFactor;
+            horizontalVelocity = horizontalVelocity.normalized * maxRunSpeed;
             v.x = horizontalVelocity.x;
             v.z = horizontalVelocity.z;
             __instance.m_body.linearVelocity = v;
@@ -206,7 +206,7 @@ namespace PvpOverhaul
     }
 
     // In PvP combat, every stamina use costs a percent of max stamina.
-    // Rewrites the stamina argument on Character.UseStamina for every call.
+    // Rewrites the stamina argument on Character.UseStamina for every call but the per-frame drains of running and swimming.
     [HarmonyPatch(typeof(Character), nameof(Character.UseStamina))]
     internal static class PvpPercentStaminaCostPatch
     {
@@ -214,6 +214,7 @@ namespace PvpOverhaul
         {
             if (__instance is not Player attacker) return;
             if (!PvpCombatHelper.IsInPvpCombat(attacker)) return;
+            if (attacker.IsRunning() || attacker.IsSwimming()) return;
 
             float maxStamina = attacker.GetMaxStamina();
             if (maxStamina <= 0f) return;
