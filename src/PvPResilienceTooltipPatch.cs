@@ -1,4 +1,5 @@
 using HarmonyLib;
+using PvpOverhaul.API;
 
 namespace PvPOverhaul
 {
@@ -9,7 +10,7 @@ namespace PvPOverhaul
         {
             if (item?.m_customData == null) return;
 
-            float resilience = global::PvpOverhaul.API.PvpResilienceAPI.GetResilience(item);
+            float resilience = PvpResilienceAPI.GetResilience(item);
             if (resilience <= 0f) return;
 
             __result += string.Format("\n<color=#66ccff>Résilience : {0:0}</color>", resilience);

@@ -540,7 +540,7 @@ namespace PvpOverhaul
 
     internal static class BountyStatusEffectController
     {
-        private static readonly int EffectHash = "SE_PvpModes_Bounty".GetStableHashCode();
+        private static readonly int EffectHash = EffectName.GetStableHashCode();
         private const string EffectName = "SE_PvpModes_Bounty";
 
         private static DateTime _currentEndUtc = DateTime.MinValue;

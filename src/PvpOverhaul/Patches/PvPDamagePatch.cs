@@ -66,7 +66,7 @@ namespace PvpOverhaul
 
 
             // skip self-hits
-            if (attacker == null || attacker == victim)
+            if (attacker == victim)
                 return;
 
             PendingPvpCombatHits[victim.GetPlayerID()] = new PendingPvpCombatHit
@@ -76,7 +76,7 @@ namespace PvpOverhaul
             };
             PendingBountyAttackers[victim.GetPlayerID()] = attacker.GetPlayerName();
 
-            // 1) Save the damage of this hit for the bounty last-hit record :
+            // Save the damage of this hit for the bounty last-hit record :
             float damageAmount = hit.GetTotalDamage();
             if (damageAmount > 0f && !victim.m_godMode)
             {
@@ -309,7 +309,7 @@ namespace PvpOverhaul
                    || itemName.IndexOf("bouclier", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        // HIT TYPE °2 - REAL DAMAGE :
+        // Real damage:
         // replace all damage types by a single raw damage of the same total.
         private static void ConvertPvpDamageToTrueDamage(HitData hit)
         {
@@ -644,7 +644,7 @@ namespace PvpOverhaul
 
             float before = hit.GetTotalDamage();
 
-            float resilience = PvpOverhaul.API.PvpResilienceAPI.GetResilience(victim);
+            float resilience = PvpResilienceAPI.GetResilience(victim);
 
             Jotunn.Logger.LogInfo(
                 $"[PvPOverhaul Resilience] victim={victim.GetPlayerName()} rating={resilience} before={before}");
